@@ -34,7 +34,7 @@ public sealed class BoozeVasyaGame : IMinigame
     public void Advance(double seconds, Vec2 direction)
     {
         if (seconds < 0 || double.IsNaN(seconds) || double.IsInfinity(seconds)) throw new ArgumentOutOfRangeException(nameof(seconds));
-        if (Phase == GamePhase.Closed || Phase == GamePhase.Idle) return;
+        if (Phase == GamePhase.Closed || Phase == GamePhase.Ready) return;
         accumulator += seconds;
         while (accumulator + 1e-10 >= FixedStep) { accumulator -= FixedStep; Tick(direction); }
     }

@@ -84,4 +84,3 @@ public sealed class ProjectileSpawner
         return new Projectile(++nextId,pancake,p,new Vec2(Math.Cos(angle),Math.Sin(angle))*speed,angle);
     }
 }
-public interface IScoreStorage { int LoadBest(); void SaveBest(int score); }

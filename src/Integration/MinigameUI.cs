@@ -209,7 +209,7 @@ public sealed class MinigameUI : IDisposable
     /// After game over the button waits two seconds so a held key or click does not restart at
     /// once.
     /// </summary>
-    public bool CanStart(BoozeVasyaGame game) => game.Phase == GamePhase.Menu ||
+    public bool CanStart(BoozeVasyaGame game) => game.Phase == GamePhase.Ready ||
         (game.Phase == GamePhase.GameOver && game.PhaseTime >= 2);
 
     public void Render(BoozeVasyaGame game, int record)
@@ -230,7 +230,7 @@ public sealed class MinigameUI : IDisposable
         help!.text = ModText.Get("bv_controls");
         message!.text = game.Phase switch
         {
-            GamePhase.Menu => ModText.Get("bv_title"),
+            GamePhase.Ready => ModText.Get("bv_title"),
             GamePhase.GetReady when game.PhaseTime < 1 => ModText.Get("bv_ready"),
             GamePhase.GameOver when game.PhaseTime < 1 => ModText.Get("bv_game_over"),
             GamePhase.GameOver => ModText.Get("bv_title"),
