@@ -61,7 +61,7 @@ public sealed class World : IDisposable
         if (!IsOpen) Tap(KeyCode.F8);
         for (int run = 0; run < 20; run++)
         {
-            Seconds(2);
+            Seconds(2.2);
             Tap(KeyCode.Return);
             for (int i = 0; i < 60 * 600 && Label("Message") != "Game over"; i++) Engine.Step();
             Assert.Equal("Game over", Label("Message"));
