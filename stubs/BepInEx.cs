@@ -30,8 +30,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public static class Paths

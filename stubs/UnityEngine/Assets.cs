@@ -13,7 +13,7 @@ namespace UnityEngine
     {
         private Vector3[] points = Array.Empty<Vector3>();
         private List<int[]> subMeshes = new() { Array.Empty<int>() };
-        public Vector3[] vertices { get => (Vector3[])points.Clone(); set => points = (Vector3[])value.Clone(); }
+        public Vector3[] vertices => (Vector3[])points.Clone();
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public Color[] colors { get; set; } = Array.Empty<Color>();
         public int vertexCount => points.Length;
