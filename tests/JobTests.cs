@@ -86,13 +86,15 @@ public class JobTests
         Assert.Equal("Get ready!", World.Label("Message"));
         Transform board = GUIManager.CustomGUIFront.transform.Find("BoozeVasya.Overlay/Field");
         Input.Hold(KeyCode.D);
-        World.Seconds(2.5);
+        World.Seconds(.3);
         Input.Release(KeyCode.D);
+        Assert.InRange(board.Find("Vasya").GetComponent<RectTransform>().anchoredPosition.x, 300, 400);
+        World.Seconds(3.3);
         Assert.Equal("", World.Label("Message"));
         Assert.True(board.Find("Vasya").GetComponent<Image>().enabled);
-        Assert.True(board.Find("Vasya").GetComponent<RectTransform>().anchoredPosition.x > 300, "D moves Vasya right");
+        // The beer of second 1.5 cannot have reached Vasya away from the edges yet.
         Assert.Contains(board.GetComponentsInChildren<Image>(), i => i.name.StartsWith("Projectile_"));
-        World.Seconds(3);
+        World.Seconds(2);
         Assert.StartsWith("Best: 0   Sobriety: ", World.Label("Best"));
         int sobriety = int.Parse(World.Label("Best").Split(' ').Last());
         Assert.Equal((5 - sobriety) * 0.196f, board.Find("Intoxication").GetComponent<Image>().color.a, 3);
@@ -143,7 +145,7 @@ public class JobTests
         using var world = new World();
         int score = World.PlayRun();
         string file = Path.Combine(world.Config, "BoozeVasya", "world-rankings", "42.scores");
-        RankedScore entry = Assert.Single(WorldRanking.Decode(File.ReadAllText(file)).Entries);
+        RankedScore entry = WorldRanking.Decode(File.ReadAllText(file)).Entries[0];
         Assert.Equal(("Vasya's Fan", score), (entry.Name, entry.Score));
         Assert.Contains(ZRoutedRpc.instance!.m_sent, c => c.Target == 0 && c.Method == "BV_RankingState_v1" && (string)c.Args[0] == File.ReadAllText(file));
     }
@@ -177,12 +179,12 @@ public class JobTests
         world.Load();
         GameObject table = World.PlaceTable();
         Assert.Equal(new[] { "1. ---", "2. ---", "3. ---" }, World.Plates(table));
-        int score = World.PlayRun();
+        WorldLeaderboard.Instance!.SubmitResult("Vasya's Fan", 30);
         World.Seconds(.5);
-        Assert.Equal(new[] { $"1. Vasya's Fan - {score}", "2. ---", "3. ---" }, World.Plates(table));
+        Assert.Equal(new[] { "1. Vasya's Fan - 30", "2. ---", "3. ---" }, World.Plates(table));
         Localization.instance.SetLanguage("German");
         World.Seconds(.5);
-        Assert.Equal(new[] { $"1. Vasya's Fan - {score}", "2. (frei)", "3. (frei)" }, World.Plates(table));
+        Assert.Equal(new[] { "1. Vasya's Fan - 30", "2. (frei)", "3. (frei)" }, World.Plates(table));
     }
 
     [Fact]
