@@ -131,9 +131,8 @@ namespace UnityEngine
 
     public sealed class LODGroup : Component
     {
-        private LOD[] lods = Array.Empty<LOD>();
+        private readonly LOD[] lods = Array.Empty<LOD>();
         public LOD[] GetLODs() => lods;
-        public void SetLODs(LOD[] value) => lods = value;
     }
 
     public enum TextureFormat { RGBA32 }
