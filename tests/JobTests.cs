@@ -178,13 +178,14 @@ public class JobTests
         File.WriteAllText(Path.Combine(world.PluginFolder, "localization", "German.json"), "{\"bv_rank_empty\": \"{0}. (frei)\"}");
         world.Load();
         GameObject table = World.PlaceTable();
-        Assert.Equal(new[] { "1. ---", "2. ---", "3. ---" }, World.Plates(table));
+        string[] Plates() => Enumerable.Range(0, 3).Select(i => table.transform.Find($"BV_Backboard/RankText_{i}/Text").GetComponent<Text>().text).ToArray();
+        Assert.Equal(new[] { "1. ---", "2. ---", "3. ---" }, Plates());
         WorldLeaderboard.Instance!.SubmitResult("Vasya's Fan", 30);
         World.Seconds(.5);
-        Assert.Equal(new[] { "1. Vasya's Fan - 30", "2. ---", "3. ---" }, World.Plates(table));
+        Assert.Equal(new[] { "1. Vasya's Fan - 30", "2. ---", "3. ---" }, Plates());
         Localization.instance.SetLanguage("German");
         World.Seconds(.5);
-        Assert.Equal(new[] { "1. Vasya's Fan - 30", "2. (frei)", "3. (frei)" }, World.Plates(table));
+        Assert.Equal(new[] { "1. Vasya's Fan - 30", "2. (frei)", "3. (frei)" }, Plates());
     }
 
     [Fact]

@@ -77,9 +77,6 @@ public sealed class World : IDisposable
         return table;
     }
 
-    public static string[] Plates(GameObject table) =>
-        Enumerable.Range(0, 3).Select(i => table.transform.Find($"BV_Backboard/RankText_{i}/Text").GetComponent<Text>().text).ToArray();
-
     public void Dispose()
     {
         Engine.Reset();
