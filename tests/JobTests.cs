@@ -158,6 +158,10 @@ public class JobTests
         Assert.Equal(("Hammer", "Furniture", "Wood", 10), (piece.PieceConfig.PieceTable, piece.PieceConfig.Category,
             piece.PieceConfig.Requirements.Single().Item, piece.PieceConfig.Requirements.Single().Amount));
         Assert.Equal(64, piece.PieceConfig.Icon!.texture.width);
+        var harmony = new Harmony("tests.photo");
+        harmony.Patch(AccessTools.Method(typeof(AssetPaths), nameof(AssetPaths.ReadBytes)), new HarmonyMethod(typeof(JobTests), nameof(UnreadablePhoto)));
+        Assert.Throws<IOException>(() => World.PlaceTable());
+        harmony.UnpatchAll(harmony.Id);
         GameObject table = World.PlaceTable();
         foreach (string part in new[] { "BV_Backboard/RankPlate_2", "BV_TableDecor/Cup_Left/Visual", "BV_TableDecor/Mead_Health",
             "BV_TableDecor/VasyaPhotoFrame/VasyaPhotograph/VasyaPortrait" })
@@ -169,6 +173,12 @@ public class JobTests
         Assert.False(arcade.Interact(Player.m_localPlayer!, true, false));
         Assert.True(arcade.Interact(Player.m_localPlayer!, false, false));
         Assert.True(World.IsOpen);
+    }
+
+    private static bool UnreadablePhoto(string name, ref byte[] __result)
+    {
+        __result = new byte[0];
+        return name != "vasya-fan-photo.png";
     }
 
     [Fact]

@@ -162,14 +162,15 @@ namespace BoozeVasya.Integration
 			// One texture is shared by every table until ReleaseAssets is called.
 			if (!portrait)
 			{
-				portrait = new Texture2D(2, 2, TextureFormat.RGBA32, true)
+				var photo = new Texture2D(2, 2, TextureFormat.RGBA32, true)
 				{
 					name = "BV_VasyaPhotograph",
 					wrapMode = TextureWrapMode.Clamp,
 					filterMode = FilterMode.Bilinear
 				};
-				if (!portrait.LoadImage(AssetPaths.ReadBytes("vasya-fan-photo.png"), true))
+				if (!photo.LoadImage(AssetPaths.ReadBytes("vasya-fan-photo.png"), true))
 					throw new System.IO.IOException("Vasya photograph could not be loaded");
+				portrait = photo;
 			}
 			var plane = frame.Find("VasyaPhotograph");
 			// Reuses the existing holder if present, so running Start again on the same object
