@@ -109,16 +109,16 @@ public sealed class MinigameUI : IDisposable
             board.gameObject.AddComponent<RectMask2D>();
             foreach (string name in new[] { "vasya", "beer", "pancake" })
             {
-                Texture2D ikonka = new(2, 2, TextureFormat.RGBA32, false);
-                textures.Add(ikonka);
-                if (!ImageConversion.LoadImage(ikonka, AssetPaths.ReadBytes(name + ".png")))
+                Texture2D texture = new(2, 2, TextureFormat.RGBA32, false);
+                textures.Add(texture);
+                if (!ImageConversion.LoadImage(texture, AssetPaths.ReadBytes(name + ".png")))
                 {
                     throw new IOException("Invalid texture: " + name);
                 }
-                ikonka.filterMode = FilterMode.Point;
+                texture.filterMode = FilterMode.Point;
                 // A pixels-per-unit of 1 makes sprite rect size equal texture pixels, which
                 // SpriteImage scales directly.
-                sprites[name] = Sprite.Create(ikonka, new Rect(0f, 0f, ikonka.width, ikonka.height), new Vector2(.5f, .5f), 1f);
+                sprites[name] = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(.5f, .5f), 1f);
             }
 
             vasya = SpriteImage("Vasya", "vasya", .6f);
