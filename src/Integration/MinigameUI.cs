@@ -182,14 +182,14 @@ public sealed class MinigameUI : IDisposable
         result.font = font;
         result.fontSize = fontSize;
         result.alignment = TextAnchor.MiddleCenter;
-        result.color = Colors();
+        result.color = TextColor();
         result.raycastTarget = false;
         result.horizontalOverflow = HorizontalWrapMode.Wrap;
         result.verticalOverflow = VerticalWrapMode.Overflow;
         return result;
     }
 
-    private static Color Colors() => Color.white;
+    private static Color TextColor() => Color.white;
 
     private Image SpriteImage(string name, string sprite, float scale)
     {
