@@ -66,7 +66,6 @@ namespace BoozeVasya.Integration
                 }
             }
             RusticWoodMesh.Surface[] surfaces = RusticWoodMesh.TableSurfaces(prefab.transform, renderers, source, local.max.y);
-            Material backboardMaterial = woodMaterial;
 
             // The width is 93% of the table width but never less than 1.5 units; a 1.2-wide table
             // gives 1.5, a 2-wide one gives 1.86.
@@ -98,7 +97,7 @@ namespace BoozeVasya.Integration
             for (int i = 0; i < 3; i++) RoughWood("RankPlate_" + i, frame.transform, new Vector3(0f, 0.88f - i * 0.31f, -0.08f), new Vector3(width * 0.88f, 0.255f, 0.075f), woodTones[3],
                 prefab.layer, surfaces[(i + 1) % surfaces.Length], 10 + i);
 
-            ArcadeTableDecor.Build(prefab, local, backboardMaterial);
+            ArcadeTableDecor.Build(prefab, local, woodMaterial);
             prefab.AddComponent<ArcadeBackboard>().enabled = true;
         }
 
